@@ -472,7 +472,8 @@ namespace Pritebex.Printing
                     // a handled type arrives, so a silent terminal keeps this thread waiting
                     // indefinitely.
                     Thread.Sleep(1000);
-                    ss = new StringBuilder();
+                    // Room for the longest reply, the 184-character EDC sale.
+                    ss = new StringBuilder(256);
                     status = ReceiveStatus();
 
                     if (status != 0)
@@ -519,6 +520,7 @@ namespace Pritebex.Printing
                                 break;
 
                             case serviceType.EDC_Sales:
+                            case serviceType.EDC_Refund:
                             case serviceType.EDC_EPS_Void:
                                 result["detail"] = ss.ToString();
                                 // Offsets 41..42 hold the two-character response code in the sales
@@ -556,6 +558,7 @@ namespace Pritebex.Printing
                                 break;
 
                             case serviceType.CUP_Sales:
+                            case serviceType.CUP_Refund:
                             case serviceType.CUP_Void:
                                 result["detail"] = ss.ToString();
                                 if (ss.ToString().Substring(41, 2) == "00")
@@ -570,10 +573,11 @@ namespace Pritebex.Printing
                                 loop = false;
                                 break;
 
-                            // These replies end the wait but set no responseCode, so the response
-                            // file carries only the fields Connect2ECR adds.
                             case serviceType.CUP_BatchNumber:
                             case serviceType.CUP_Trace:
+                            case serviceType.EDC_Request_Sales_Total:
+                                result["responseCode"] = "1";
+                                result["detail"] = ss.ToString();
                                 // 結束循環
                                 loop = false;
                                 break;
@@ -643,17 +647,16 @@ namespace Pritebex.Printing
                         }
 
                         seq = (string)jo["seq"];
-                        // The ECR reference is today's yyMMdd followed by seq, parsed as Int32 and
+                        // The ECR reference is today's yyMMdd followed by seq, parsed as a number and
                         // zero-padded to 16 digits. For example 240315 + "12" gives
-                        // "0000000024031512". Because it must fit Int32, seq can have at most
-                        // three digits before the parse overflows.
+                        // "0000000024031512".
                         ecr_Ref = DateTime.Now.ToString("yyMMdd") + seq;
-                        writeLog(Convert.ToInt32(ecr_Ref).ToString("0000000000000000"));
+                        writeLog(Convert.ToInt64(ecr_Ref).ToString("0000000000000000"));
                         // The sale request is type char + 16-digit reference + 12-digit amount +
                         // twelve zeros; the char is concatenated as text, not as its numeric
                         // value.
                         request = service
-                                + Convert.ToInt32(ecr_Ref).ToString("0000000000000000")
+                                + Convert.ToInt64(ecr_Ref).ToString("0000000000000000")
                                 + amount.ToString("000000000000")
                                 + _5BytesOfZero;
                         break;
@@ -684,11 +687,11 @@ namespace Pritebex.Printing
                         }
 
                         ecr_Ref = DateTime.Now.ToString("yyMMdd") + (string)jo["seq"];
-                        writeLog(Convert.ToInt32(ecr_Ref).ToString("0000000000000000"));
+                        writeLog(Convert.ToInt64(ecr_Ref).ToString("0000000000000000"));
                         // The refund request adds the void password after the trailing zero block
                         // used by the sale request.
                         request = service
-                                + Convert.ToInt32(ecr_Ref).ToString("0000000000000000")
+                                + Convert.ToInt64(ecr_Ref).ToString("0000000000000000")
                                 + amount.ToString("000000000000")
                                 + _5BytesOfZero
                                 + CUP_Void_Password;
@@ -959,8 +962,8 @@ namespace Pritebex.Printing
 
 
                         // Any exception from Connect is turned into an ERROR response under the
-                        // same file name, so the till always gets a reply file. Unlike the ECR
-                        // path, nothing here resets octopusPayment.isUsing.
+                        // same file name, so the till always gets a reply file. Connect resets
+                        // octopusPayment.isUsing when it ends, on every path.
                         octoThread = new Thread(delegate ()
                         {
                             try
@@ -1030,6 +1033,7 @@ namespace Pritebex.Printing
 
         #region Log
         delegate void msgAppendCallBack(String message);
+        static readonly object logLock = new object();
 
         private void msgAppend(String message)
         {
@@ -1063,11 +1067,15 @@ namespace Pritebex.Printing
             }
             try
             {
-                using (StreamWriter w = File.AppendText("log/" + DateTime.Now.ToString("_yyyy-MM-dd") + "_log.txt"))
+                // The ECR and Octopus threads log at once; one writer at a time opens the file.
+                lock (logLock)
                 {
-                    w.WriteLine(string.Format("{0} {1} : {2}", DateTime.Now.ToString("HH:mm:ss ffff"), DateTime.Now.ToLongDateString(), s));
-                    w.Flush();
-                    w.Close();
+                    using (StreamWriter w = File.AppendText("log/" + DateTime.Now.ToString("_yyyy-MM-dd") + "_log.txt"))
+                    {
+                        w.WriteLine(string.Format("{0} {1} : {2}", DateTime.Now.ToString("HH:mm:ss ffff"), DateTime.Now.ToLongDateString(), s));
+                        w.Flush();
+                        w.Close();
+                    }
                 }
                 if (isDev == true)
                 {
@@ -1076,8 +1084,6 @@ namespace Pritebex.Printing
             }
             catch (Exception k)
             {
-                // A failure in writing the log calls writeLog again, which will usually fail the
-                // same way, so this recursion has no stopping point of its own.
                 writeLog(k.ToString());
                 throw;
             }
