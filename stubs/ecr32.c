@@ -109,8 +109,6 @@ int SendComm(const unsigned char *buff, int length)
 
 short ReceiveStatus(void) { return pending > 0 ? 1 : 0; }
 
-short SendStatus(void) { return 1; }
-
 int ReceiveComm(char *buff)
 {
     if (pending == 0) return 0;
