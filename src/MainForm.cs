@@ -67,6 +67,7 @@ namespace Pritebex.Printing
 
         string COM_Port = "1";
         string ecrPath = "";
+        int ecrTimeout = 180;
 
         #endregion
 
@@ -136,6 +137,10 @@ namespace Pritebex.Printing
                 CUP_Settlement_Password = ConfigurationManager.AppSettings["CUP_Settlement_Password"];
                 CUP_Void_Password = ConfigurationManager.AppSettings["CUP_Void_Password"];
                 COM_Port = ConfigurationManager.AppSettings["COM_Port"];
+                if (ConfigurationManager.AppSettings["ecr_Timeout"] != null)
+                {
+                    ecrTimeout = Convert.ToInt32(ConfigurationManager.AppSettings["ecr_Timeout"]);
+                }
                 // Convert.ToBoolean returns false for a missing key, so isDev is only on when the
                 // config asks for it.
                 isDev = Convert.ToBoolean(ConfigurationManager.AppSettings["isDev"]);
@@ -459,6 +464,7 @@ namespace Pritebex.Printing
 
                 bool loop = true;
                 short status = 0;
+                int polls = 0;
 
 
                 SendComm(System.Text.Encoding.Default.GetBytes(requestString), System.Text.Encoding.Default.GetBytes(requestString).Length);
@@ -468,9 +474,14 @@ namespace Pritebex.Printing
                 /* 響應 start */ 
                 while (loop)
                 {
-                    // Polls once a second with no upper bound; the loop only ends when a reply of
-                    // a handled type arrives, so a silent terminal keeps this thread waiting
-                    // indefinitely.
+                    // Polls once a second; the loop ends when a reply of a handled type arrives,
+                    // or after ecrTimeout polls with responseCode "0", so a silent terminal does
+                    // not hold the port.
+                    if (++polls > ecrTimeout)
+                    {
+                        result["responseCode"] = "0";
+                        break;
+                    }
                     Thread.Sleep(1000);
                     // Room for the longest reply, the 184-character EDC sale.
                     ss = new StringBuilder(256);
@@ -521,7 +532,6 @@ namespace Pritebex.Printing
 
                             case serviceType.EDC_Sales:
                             case serviceType.EDC_Refund:
-                            case serviceType.EDC_EPS_Void:
                                 result["detail"] = ss.ToString();
                                 // Offsets 41..42 hold the two-character response code in the sales
                                 // layout; only "00" is parsed into detailInObject, anything else
@@ -540,6 +550,7 @@ namespace Pritebex.Printing
                                 break;
 
                             case serviceType.EDC_EPS:
+                            case serviceType.EDC_EPS_Void:
                             case serviceType.CUP_EPS_Sales:
                             case serviceType.CUP_EPS_Void:
                                 // The EPS layout carries a three-character response code at
@@ -606,7 +617,7 @@ namespace Pritebex.Printing
         void Connect2ECR(JObject jo)
         {
             Int16 ret = 0;
-            Char service = char.Parse((String)jo["service"]);
+            Char service = '\0';
             String actionCode = (String)jo["actionCode"];
 
 
@@ -616,6 +627,8 @@ namespace Pritebex.Printing
 
             try
             {
+                // A missing or longer service throws here, inside try, so finally still frees the port.
+                service = char.Parse((String)jo["service"]);
                 // Prepare request informatipn
                 String _5BytesOfZero = "000000000000";
                 int amount = 1;
@@ -750,8 +763,8 @@ namespace Pritebex.Printing
             }
             catch (Exception k)
             {
+                // Not rethrown: nothing above this worker thread would catch it.
                 writeLog(k.ToString());
-                throw;
             }
             finally
             {
@@ -794,7 +807,8 @@ namespace Pritebex.Printing
 
         /// <summary>
         /// Guards the single serial port: while a request is in flight, new request files are
-        /// ignored. It is set on the UI thread and cleared on the worker thread.
+        /// ignored. It is set on the UI thread and cleared on the worker thread, or on the UI thread
+        /// when the worker never starts.
         /// </summary>
         static bool isUsing = false;
 
@@ -854,8 +868,9 @@ namespace Pritebex.Printing
                     }
                     catch (Exception e)
                     {
+                        // The worker never started, so the flag is cleared here for the next file.
                         writeLog(e.ToString());
-                        throw;
+                        isUsing = false;
                     }
                 }
             }
@@ -998,8 +1013,9 @@ namespace Pritebex.Printing
                     }
                     catch (Exception e)
                     {
+                        // Busy only while a started request still runs.
                         writeLog(e.ToString());
-                        throw;
+                        octopusPayment.isUsing = octoThread != null && octoThread.IsAlive;
                     }
                 }
             }
@@ -1082,10 +1098,9 @@ namespace Pritebex.Printing
                     msgAppend(string.Format("{0} {1} : {2}", DateTime.Now.ToString("HH:mm:ss ffff"), DateTime.Now.ToLongDateString(), s) + "\n");
                 }
             }
-            catch (Exception k)
+            catch (Exception)
             {
-                writeLog(k.ToString());
-                throw;
+                // A line that cannot be written is dropped; logging that failure would fail again.
             }
         }
         #endregion

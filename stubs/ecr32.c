@@ -20,21 +20,21 @@ static void now(char *out) /* yyMMddHHmmss */
     strftime(out, 13, "%y%m%d%H%M%S", localtime(&t));
 }
 
-/* EDC layout (184), CUP layout (161) or EPS layout (126) for a transaction. */
+/* EDC layout (184), CUP layout (161) or EPS layout (126, where the code takes a leading "0"). */
 static void sale_reply(char type, struct trans *tr, const char *code, const char *text)
 {
     char dt[13];
     now(dt);
-    if (type == '5')
-        sprintf(reply, "%c%-16.16s%-12.12s000000000000%-3s%-20.20s%-12s%-10s%-19s%-9s%03d%-3s%06d",
+    if (type == '5' || type == '3')
+        sprintf(reply, "%c%-16.16s%-12.12s0000000000000%-2s%-20.20s%-12s%-10s%-19s%-9s%03d%-3s%06d",
                 type, tr->ref, tr->amount, code, text, dt, "", "4000000000000002", "000000001",
                 tr->batch % 1000, "001", tr->trace);
     else
         sprintf(reply, "%c%-16.16s%-12.12s000000000000%-2s%-20.20s%-12s%-10s%-19s%-4s%s%-8s%-15s%06d%06d%06d%012d",
                 type, tr->ref, tr->amount, code, text, dt,
-                type == '0' || type == '2' || type == '3' ? "VISA" : "CUP",
-                type == '0' || type == '2' || type == '3' ? "4000000000000002" : "6200000000000005", "1230",
-                type == '0' || type == '2' || type == '3' ? "TEST CARD HOLDER       " : "",
+                type == '0' || type == '2' ? "VISA" : "CUP",
+                type == '0' || type == '2' ? "4000000000000002" : "6200000000000005", "1230",
+                type == '0' || type == '2' ? "TEST CARD HOLDER       " : "",
                 "00000001", "000000000000001", tr->trace, tr->batch, tr->trace, tr->trace);
 }
 
@@ -63,7 +63,7 @@ static void answer(const char *req, int len)
         tr->service = type;
         memcpy(tr->ref, req + 1, 16); tr->ref[16] = 0;
         memcpy(tr->amount, req + 17, 12); tr->amount[12] = 0;
-        sale_reply(type, tr, type == '5' ? "000" : "00", "APPROVED");
+        sale_reply(type, tr, "00", "APPROVED");
     } else if (type == '3' && len > 1) {
         void_reply(type, atoi(req + 1));
     } else if (type == 'd' && len > 8) { /* trace number, 6-character password, "a" */
@@ -107,7 +107,8 @@ int SendComm(const unsigned char *buff, int length)
     return length;
 }
 
-short ReceiveStatus(void) { return pending > 0 ? 1 : 0; }
+/* With ECR_UNPLUGGED set, the terminal's cable is out: nothing ever comes back. */
+short ReceiveStatus(void) { return pending > 0 && !getenv("ECR_UNPLUGGED") ? 1 : 0; }
 
 int ReceiveComm(char *buff)
 {

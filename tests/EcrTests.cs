@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -40,9 +41,9 @@ namespace Pritebex.Printing.Tests
             Assert.Equal("S" + service, (string)response["actionCode"]);
         }
 
-        // EDC EPS void and CUP void of the trace number of a sale.
+        // EDC EPS void of an EPS sale and CUP void of a CUP sale, by trace number.
         [Theory]
-        [InlineData("0", "3")]
+        [InlineData("5", "3")]
         [InlineData("a", "d")]
         public void Void_OfAnIssuedTraceNumber_IsApprovedForThatSale(string sale, string service)
         {
@@ -60,7 +61,7 @@ namespace Pritebex.Printing.Tests
         [Fact]
         public void Void_OfATraceNumberNeverIssued_IsDeclinedWithTheReply()
         {
-            JObject response = program.Ecr("{service:'3',actionCode:'D1',traceNumber:'999999'}");
+            JObject response = program.Ecr("{service:'d',actionCode:'D1',traceNumber:'999999'}");
 
             Assert.Equal("0", (string)response["responseCode"]);
             Assert.Equal("12", ((string)response["detail"]).Substring(41, 2));
@@ -96,6 +97,43 @@ namespace Pritebex.Printing.Tests
 
             Assert.Equal("0", (string)response["responseCode"]);
             Assert.Equal("U1", (string)response["actionCode"]);
+        }
+
+        // A malformed file, a request without a service, an amount that is not a whole number.
+        [Theory]
+        [InlineData("{")]
+        [InlineData("{actionCode:'B1'}")]
+        [InlineData("{service:'0',actionCode:'B2',amount:'12.50',seq:'1'}")]
+        public void RequestThatFails_LeavesTheChannelFreeForTheNext(string request)
+        {
+            program.DropFailing("ecr\\till1\\req", "bad", request);
+
+            Assert.Equal("1", (string)program.Ecr("{service:'0',actionCode:'B3',amount:12,seq:'1'}")["responseCode"]);
+        }
+
+        [Fact]
+        public void UnpluggedTerminal_GetsAFailureResponseAfterTheTimeout()
+        {
+            using (RunningProgram unplugged = new RunningProgram(false, true))
+            {
+                JObject response = unplugged.Ecr("{service:'0',actionCode:'P1',amount:12,seq:'1'}");
+
+                Assert.Equal("0", (string)response["responseCode"]);
+                Assert.Equal("P1", (string)response["actionCode"]);
+                Assert.Equal("P2", (string)unplugged.Ecr("{service:'g',actionCode:'P2'}")["actionCode"]);
+            }
+        }
+
+        [Fact]
+        public void LogThatCannotBeWritten_StopsNoRequest()
+        {
+            using (RunningProgram blocked = new RunningProgram())
+            {
+                File.Delete(blocked.LogFile);
+                Directory.CreateDirectory(blocked.LogFile);
+
+                Assert.Equal("1", (string)blocked.Ecr("{service:'0',actionCode:'L1',amount:12,seq:'1'}")["responseCode"]);
+            }
         }
 
         [Fact]

@@ -91,6 +91,15 @@ namespace Pritebex.Printing.Tests
         }
 
         [Fact]
+        public void MalformedRequest_LeavesTheReaderFreeForTheNext()
+        {
+            program.DropFailing("octopus\\till1\\req", "Deduct", "{");
+
+            File.WriteAllText(program.CardFile, "8001234567 500");
+            Assert.Equal("SUCCESS", (string)program.Octopus("Deduct", "{service:'Deduct',actionCode:'M1',amount:'1'}")["result"]);
+        }
+
+        [Fact]
         public void UnknownService_GetsAnErrorResponse()
         {
             JObject response = program.Octopus("Refund", "{service:'Refund',actionCode:'R1'}");

@@ -24,7 +24,7 @@ namespace Pritebex.Printing.Tests
 
         public RunningProgram() : this(false) { }
 
-        internal RunningProgram(bool isDev)
+        internal RunningProgram(bool isDev, bool unplugged = false)
         {
             Directory.CreateDirectory(Dir);
             string bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -35,12 +35,16 @@ namespace Pritebex.Printing.Tests
             File.WriteAllText(Path.Combine(Dir, "Pritebex.Printing.exe.config"),
                 "<configuration><appSettings>"
                 + "<add key='EDC_Settlement_Password' value='000000'/><add key='CUP_Settlement_Password' value='FFFFFF'/>"
-                + "<add key='CUP_Void_Password' value='0000FF'/><add key='COM_Port' value='1'/>"
+                + "<add key='CUP_Void_Password' value='0000FF'/><add key='COM_Port' value='1'/><add key='ecr_Timeout' value='3'/>"
                 + "<add key='isDev' value='" + isDev + "'/><add key='ecr_Path' value='ecr'/><add key='till_name' value='till1'/>"
                 + "<add key='octopus_Path' value='octopus'/><add key='octopus_alert_msg_lang' value='1'/>"
                 + "</appSettings></configuration>");
             ProcessStartInfo start = new ProcessStartInfo("mono", "Pritebex.Printing.exe") { WorkingDirectory = Dir, UseShellExecute = false };
             start.EnvironmentVariables["OCTOPUS_CARD"] = CardFile;
+            if (unplugged)
+            {
+                start.EnvironmentVariables["ECR_UNPLUGGED"] = "1";
+            }
             Process = Process.Start(start);
             WaitFor(() => Log().Contains("Octopus Init: 0"), "the reader's Init in the log");
         }
@@ -60,6 +64,15 @@ namespace Pritebex.Printing.Tests
             WaitFor(() => (response = Responses().Except(before).FirstOrDefault()) != null, "a response to " + request);
             Assert.True(File.Exists(Path.Combine(Dir, "ecr\\till1\\req\\backup\\" + name)));
             return Read(response);
+        }
+
+        /// <summary>Drops a request that gets no response, and waits until its failure is logged and the channel is free.</summary>
+        public void DropFailing(string folder, string service, string request)
+        {
+            int logged = Log().Length;
+            File.WriteAllText(Path.Combine(Dir, folder, service + "_" + (++requestNumber) + ".json"), request);
+            WaitFor(() => Log().Substring(logged).Contains("Exception"), "the failure of " + request);
+            Thread.Sleep(1000);
         }
 
         // Backslashes are plain characters here: each response is a file in Dir named "ecr\till1\res\...".
