@@ -224,7 +224,7 @@ namespace Pritebex.Printing
                 Directory.CreateDirectory(requestPath);
             }
             watcher.Path = requestPath;
-            watcher.Filter = watcher.Filter = "*.json";
+            watcher.Filter = "*.json";
             watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
 
             watcher.Created += new FileSystemEventHandler(FileOnChange);
@@ -251,7 +251,7 @@ namespace Pritebex.Printing
             {
                 Path = octopusPayment.ReqPath
             };
-            watcher.Filter = watcher.Filter = "*.json";
+            watcher.Filter = "*.json";
             watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
             
             watcher.Created += new FileSystemEventHandler(OctopusFileOnChange);
