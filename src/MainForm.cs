@@ -273,11 +273,11 @@ namespace Pritebex.Printing
         {
             if (e.Button == MouseButtons.Right)
             {
-                bulidStatusMenuStrip();
+                buildStatusMenuStrip();
             }
         }
 
-        private void bulidStatusMenuStrip()
+        private void buildStatusMenuStrip()
         {
         }
 
@@ -629,7 +629,7 @@ namespace Pritebex.Printing
             {
                 // A missing or longer service throws here, inside try, so finally still frees the port.
                 service = char.Parse((String)jo["service"]);
-                // Prepare request informatipn
+                // Prepare request information
                 String _5BytesOfZero = "000000000000";
                 int amount = 1;
                 string ecr_Ref = "";
@@ -906,7 +906,7 @@ namespace Pritebex.Printing
 
         #region OctopusKS
 
-        delegate void ProcessOcotpusFileCallback(string filename, string fullPath);
+        delegate void ProcessOctopusFileCallback(string filename, string fullPath);
         delegate void OctopusFileOnChangeCallback(object sender, System.IO.FileSystemEventArgs e);
 
         private void ProcessOctopusFile(string filename, string fullPath)
