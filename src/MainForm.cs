@@ -630,7 +630,7 @@ namespace Pritebex.Printing
                 // A missing or longer service throws here, inside try, so finally still frees the port.
                 service = char.Parse((String)jo["service"]);
                 // Prepare request information
-                String _5BytesOfZero = "000000000000";
+                String _12BytesOfZero = "000000000000";
                 int amount = 1;
                 string ecr_Ref = "";
                 string seq = "";
@@ -671,7 +671,7 @@ namespace Pritebex.Printing
                         request = service
                                 + Convert.ToInt64(ecr_Ref).ToString("0000000000000000")
                                 + amount.ToString("000000000000")
-                                + _5BytesOfZero;
+                                + _12BytesOfZero;
                         break;
 
                     case serviceType.EDC_Request_Sales_Total:
@@ -706,7 +706,7 @@ namespace Pritebex.Printing
                         request = service
                                 + Convert.ToInt64(ecr_Ref).ToString("0000000000000000")
                                 + amount.ToString("000000000000")
-                                + _5BytesOfZero
+                                + _12BytesOfZero
                                 + CUP_Void_Password;
                         break;
 
